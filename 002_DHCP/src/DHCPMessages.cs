@@ -37,7 +37,37 @@ namespace DHCP
         /// message type.
         /// </summary>
         BOOTPRequest = 201,
+        BOOTPReply = 202,
         Unknown = 9
+    }
+
+    /// <summary>
+    /// The standard DHCP option codes that this server reads or writes.
+    /// </summary>
+    public enum OptionType : byte
+    {
+        SubnetMask = 1,
+        Router = 3,
+        DomainNameServer = 6,
+        NetworkTimeProtocolServers = 42,
+        RequestedIPAddress = 50,
+        DHCPMessageType = 53,
+        DHCPServerIdentifier = 54,
+        EndOfOptions = 255
+    }
+
+    public static class DHCPConstants
+    {
+        /// <summary>
+        /// The bytes 99 130 83 99 that start the options field.
+        /// </summary>
+        public const uint DHCPMagicCookie = 0x63825363;
+        public const int MillisecondsBetweenRecordTimerExecution = 1000;
+        public const int SecondsToTimeoutRecord = 300;
+    }
+
+    public class DHCPUDPServices
+    {
     }
     #endregion
 }

@@ -503,7 +503,7 @@ namespace DHCP
 
 		private void ProcessPacket(DHCPPacket packet, IPAddress sourceIP)
 		{
-			if (packet.GetMsgType() == DHCPMsgType.Offer || packet.GetMsgType() == DHCPMsgType.ACK)
+			if (packet.GetMsgType() == DHCPMsgType.DHCPOffer || packet.GetMsgType() == DHCPMsgType.DHCPAck)
 			{
 				if (duplicateDHCPServerIP == null)
 				{
@@ -543,12 +543,12 @@ namespace DHCP
 
 			switch (packet.GetMsgType())
 			{
-				case DHCPMsgType.Discover:
+				case DHCPMsgType.DHCPDiscover:
 
 					if (ignoreRequestMACList.Contains(MACAddress.Decode(packet.CHAddr.RawData)) || ignoreRequestIPList.Contains(record.LocalIP.ToString()))
 						break;
 
-					LogDHCP(DHCPMsgType.Discover, record);
+					LogDHCP(DHCPMsgType.DHCPDiscover, record);
 
 					if (CheckRecentIPList(MACAddress.Decode(record.Mac.RawData)))
 						record.Status = "Reserved";
@@ -563,12 +563,12 @@ namespace DHCP
 
 					break;
 
-				case DHCPMsgType.Request:
+				case DHCPMsgType.DHCPRequest:
 
 					if (ignoreRequestMACList.Contains(MACAddress.Decode(packet.CHAddr.RawData)) || ignoreRequestIPList.Contains(record.LocalIP.ToString()))
 						break;
 
-					LogDHCP(DHCPMsgType.Request, record);
+					LogDHCP(DHCPMsgType.DHCPRequest, record);
 
 					if (packet.XId != 0)
 					{
@@ -592,7 +592,7 @@ namespace DHCP
 
 					if (record.OfferSent != true)
 					{
-						SendDHCPReply(DHCPMsgType.NAK, record);
+						SendDHCPReply(DHCPMsgType.DHCPNak, record);
 						break;
 					}
 
@@ -650,19 +650,19 @@ namespace DHCP
 						}
 					}
 
-					SendDHCPReply(DHCPMsgType.ACK, record);
+					SendDHCPReply(DHCPMsgType.DHCPAck, record);
 
 					break;
 
-				case DHCPMsgType.Inform:
+				case DHCPMsgType.DHCPInform:
 
-					SendDHCPReply(DHCPMsgType.ACK, record);
+					SendDHCPReply(DHCPMsgType.DHCPAck, record);
 
 					break;
 
-				case DHCPMsgType.Release:
+				case DHCPMsgType.DHCPRelease:
 
-					LogDHCP(DHCPMsgType.Release, record);
+					LogDHCP(DHCPMsgType.DHCPRelease, record);
 
 					record.Complete = false;
 					record.OfferSent = false;
@@ -703,9 +703,9 @@ namespace DHCP
 
 					break;
 
-				case DHCPMsgType.Decline:
+				case DHCPMsgType.DHCPDecline:
 
-					LogDHCP(DHCPMsgType.Decline, record);
+					LogDHCP(DHCPMsgType.DHCPDecline, record);
 
 					if (dhcpSettings.RecentIPs != null)
 					{
@@ -744,13 +744,13 @@ namespace DHCP
 					if (ignoreRequestMACList.Contains(MACAddress.Decode(packet.CHAddr.RawData)) || ignoreRequestIPList.Contains(record.LocalIP.ToString()))
 						break;
 
-					LogDHCP(DHCPMsgType.BootP, record);
+					LogDHCP(DHCPMsgType.BOOTPRequest, record);
 
 					record.IsBootP = true;
 					record.AssignedIP = new EIPAddress(new byte[] { 0, 0, 0, 0 });
 					record.Status = "BootP";
 
-					SendDHCPReply(DHCPMsgType.BootPReply, record, sourceIP);
+					SendDHCPReply(DHCPMsgType.BOOTPReply, record, sourceIP);
 
 					break;
 			}
@@ -804,17 +804,17 @@ namespace DHCP
 
 			switch (replyType)
 			{
-				case DHCPMsgType.Offer:
-					msgType = (byte)DHCPMsgType.Offer; 
+				case DHCPMsgType.DHCPOffer:
+					msgType = (byte)DHCPMsgType.DHCPOffer; 
 					break;
-				case DHCPMsgType.ACK:
-					msgType = (byte)DHCPMsgType.ACK;
+				case DHCPMsgType.DHCPAck:
+					msgType = (byte)DHCPMsgType.DHCPAck;
 					break;
-				case DHCPMsgType.NAK:
-					msgType = (byte)DHCPMsgType.NAK;
+				case DHCPMsgType.DHCPNak:
+					msgType = (byte)DHCPMsgType.DHCPNak;
 					break;
-				case DHCPMsgType.BootPReply:
-					msgType = ((byte)DHCPMsgType.BootPReply);
+				case DHCPMsgType.BOOTPReply:
+					msgType = ((byte)DHCPMsgType.BOOTPReply);
 					break;
 			}
 		
@@ -839,7 +839,7 @@ namespace DHCP
 			
 			sendPacket.YIAddr = new EIPAddress(record.AssignedIP.ToByteArray());
 
-			if (replyType == DHCPMsgType.BootPReply)
+			if (replyType == DHCPMsgType.BOOTPReply)
 			{
 				sendPacket.SIAddr = new EIPAddress(receivedFrom.GetAddressBytes());
 			}
@@ -858,7 +858,7 @@ namespace DHCP
 			
 			sendPacket.Options = new List<DHCPOptions>();
 
-			if (replyType != DHCPMsgType.BootPReply)
+			if (replyType != DHCPMsgType.BOOTPReply)
 			{
 				sendPacket.AddOption(OptionType.DHCPMessageType, new byte[] { msgType });
 				sendPacket.AddOption(OptionType.SubnetMask, BitParser(dhcpSettings.SubNetMask));

@@ -221,17 +221,17 @@ namespace GSD
 				foreach (var diag in _unitDiagBitList)
 				{
 					// Get Offset and Bit
-					int DiagOffset = (int)diag.BitOffset;
+					int DiagOffset = diag.Bit / 8;
 					// Each entry is reduced to one absolute bit number, offset times 8 plus bit.
 					// Offset 3 with bit 2 gives 26, and the first entry with a matching number
 					// wins, so duplicates after it are never returned.
-					int DiagBit = (int)diag.DiagBit;
+					int DiagBit = diag.Bit % 8;
 
 					// Calculate the Value
 					int value = DiagOffset * 8 + DiagBit;
 
 					// Compare with the given Value
-					if (value == bit) return diag.DiagText;
+					if (value == bit) return diag.Description;
 				}
 			}
 

@@ -7,6 +7,10 @@ namespace Utilities
     /// </summary>
     public enum LogEventThresholdType : byte { Debug, Verbose, Info, Warning, Error }
 
+    public enum LogEventThreshold : byte { LowThresholdValue, HighThresholdValue }
+
+    public enum LogEventSevereLevelType : byte { Info, Warning, Error }
+
     public enum PromptFormButton : byte { Ok, No, Cancel, Yes, Save, NoSave, Retry, Delete }
 
     /// <summary>
