@@ -99,9 +99,9 @@ namespace DeviceFlash
         }
 
         /// <summary>
-        /// Blocks until the whole sequence and the reboot check finish. Any failed step breaks out
-        /// of the do/while(false) block, but the reboot wait, application probe and connection
-        /// close still run.
+        /// Blocks until the whole sequence and the reboot check finish. Any failed step or an abort
+        /// breaks out of the do/while(false) block and the flash ends Failed without probing for
+        /// the application; the reboot wait and connection close still run.
         /// </summary>
         public bool StartFlash()
         {
@@ -262,7 +262,7 @@ namespace DeviceFlash
             //Wait for the Incendia DD device to reboot
             System.Threading.Thread.Sleep(WaitForRebootTime * 1000);
 
-            if (WaitForApplication())
+            if (success && WaitForApplication())
             {
                 status = "Success";
                 success = true;
@@ -271,6 +271,7 @@ namespace DeviceFlash
             else
             {
                 status = "Failed";
+                success = false;
                 eventLogger.ThresholdNotice("FW Update - Failed, target: " + iTarget.GetTargetAddress(), LogEventThreshold.LowThresholdValue);
             }
 

@@ -113,29 +113,30 @@ namespace DeviceFlash
 
         /// <summary>
         /// Searches Data for the marker name, then splits the ASCII text after it on '_'. Returns
-        /// false only when the marker end was not reached. If the fields fail the number check, it
+        /// false only when the whole marker was not found. If the fields fail the number check, it
         /// still returns true but leaves the version properties unchanged.
         /// </summary>
         public bool Decode()
         {
             byte[] BMPFileName = new byte[] { 0x46, 0x73, 0x46, 0x6C, 0x61, 0x5F, 0x50, 0x6E, 0x67, 0x2E, 0x62, 0x6D, 0x70 }; // "FsFla_Png.bmp"
             int index = 0;
-            // If Data is shorter than the marker, no position is tried, index stays 0 and Decode
-            // returns false.
+            bool bMatch = false;
+            // If Data is shorter than the marker, no position is tried, bMatch stays false and
+            // Decode returns false.
             for (int x = 0; x <= bData.Length - BMPFileName.Length; x++)  // loop through buffer and parse file for the bmp header
             {
                 int i = 0;
-                bool bMatch = false;
                 for (i = 0; i < BMPFileName.Length; ++i)   // loop through filename to look for.
                 {
                     if (BMPFileName[i] == bData[x + i])  // found a matching char so look at next one.
                     {
                         bMatch = true;
-                        index = i;
+                        index = x + i;
                     }
                     else
                     {
                         bMatch = false;
+                        break;
                     }
                 }
 
@@ -144,7 +145,7 @@ namespace DeviceFlash
 
             }
 
-            if (index >= BMPFileName.Length - 1)   // reached end of file name str
+            if (bMatch)   // reached end of file name str, index is its last byte
             {
                 string strData = Encoding.ASCII.GetString(bData, index + 1, bData.Length - (index + 1));  // convert data from this location to  end of file into a str
                 string[] strChars = strData.Split('_');  // seperate out the return str with '_'
