@@ -68,7 +68,7 @@ namespace Tests
     public class DeviceFlashAbortTests
     {
         [Fact]
-        public void AbortStopsAfterCurrentChunkAndEndsFailed()
+        public async Task AbortStopsAfterCurrentChunkAndEndsFailed()
         {
             FlashFileFormat file = FlashFileFormatTests.File(60000);
             DeviceFlash.DeviceFlash flash = new DeviceFlash.DeviceFlash(new Target("127.0.0.12"), file.Data, "test");
@@ -77,7 +77,7 @@ namespace Tests
                 Thread.Sleep(10);
             flash.AbortFlash();
 
-            Assert.False(result.Result);
+            Assert.False(await result);
             Assert.Equal("Failed", flash.Status);
             Assert.InRange(flash.CurrentChunk, 1, flash.TotalChunk - 1);
             Assert.Empty(SimulatedDevice.At("127.0.0.12").Firmware);

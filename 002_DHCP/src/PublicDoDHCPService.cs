@@ -316,6 +316,7 @@ namespace DHCP
 		bool inCleanup;
 		System.Timers.Timer cleanUpTimer;
 		bool leaseRunning;
+		Thread serverThread;
 
 		string duplicateDHCPServerIP;
 		string duplicateDHCPServerMac;
@@ -380,6 +381,7 @@ namespace DHCP
 
 			t.IsBackground = true;
 			t.Start();
+			serverThread = t;
 
 			logger.AddEvent(string.Format(EventLogMessage.DHCPServerStarted.Message, logger.MachineIP), EventLogMessage.DHCPServerStarted.EventID, LogEventSevereLevelType.Info);
 		}
@@ -387,6 +389,7 @@ namespace DHCP
 		public void ShutDownServer()
 		{
 			abort = true;
+			serverThread.Join();
 			logger.AddEvent(string.Format(EventLogMessage.DHCPServerStopped.Message, logger.MachineIP), EventLogMessage.DHCPServerStopped.EventID, LogEventSevereLevelType.Info);
 		}
 
@@ -496,6 +499,7 @@ namespace DHCP
 			}
 
 			cleanUpTimer.Enabled = false;
+			dHCPRawServer.Close();
 				
 			if (XMLParser<DHCPSettings>.SerializeFromClass(dhcpSettings, "DHCPSettings.xml") != true)
 				logger.AddEvent(string.Format(EventLogMessage.FailedToSaveSettings.Message, logger.MachineIP), EventLogMessage.FailedToSaveSettings.EventID, LogEventSevereLevelType.Warning);
@@ -560,6 +564,9 @@ namespace DHCP
 					record.OfferSent = false;
 
 					record.LastDiscover = packet;
+
+					if (IPAddressAssigned(record))
+						SendDHCPReply(DHCPMsgType.DHCPOffer, record);
 
 					break;
 
@@ -747,7 +754,7 @@ namespace DHCP
 					LogDHCP(DHCPMsgType.BOOTPRequest, record);
 
 					record.IsBootP = true;
-					record.AssignedIP = new EIPAddress(new byte[] { 0, 0, 0, 0 });
+					record.LastRequest = packet;
 					record.Status = "BootP";
 
 					SendDHCPReply(DHCPMsgType.BOOTPReply, record, sourceIP);
@@ -883,7 +890,7 @@ namespace DHCP
 				if (dHCPRawServer == null)
 					return;
 
-				if (dHCPRawServer.Send(sendPacket.RawData, sendPacket.RawData.Length, new IPEndPoint(IPAddress.Broadcast, 68)) != sendPacket.RawData.Length)
+				if (dHCPRawServer.Send(sendPacket.RawData, sendPacket.RawData.Length, new IPEndPoint(IPAddress.Parse(dhcpSettings.ReplyIP), 68)) != sendPacket.RawData.Length)
 					logger.AddEvent(string.Format(EventLogMessage.DHCPEncodeLengthIssue.Message, logger.MachineIP), EventLogMessage.DHCPEncodeLengthIssue.EventID, LogEventSevereLevelType.Info);
 			}
 			catch (Exception)
@@ -893,7 +900,7 @@ namespace DHCP
 					if (dHCPRawServer == null)
 						return;
 
-					if(dHCPRawServer.Send(sendPacket.RawData, sendPacket.RawData.Length, new IPEndPoint(IPAddress.Broadcast, 68)) != sendPacket.RawData.Length)
+					if(dHCPRawServer.Send(sendPacket.RawData, sendPacket.RawData.Length, new IPEndPoint(IPAddress.Parse(dhcpSettings.ReplyIP), 68)) != sendPacket.RawData.Length)
 						logger.AddEvent(string.Format(EventLogMessage.DHCPEncodeLengthIssue.Message, logger.MachineIP), EventLogMessage.DHCPEncodeLengthIssue.EventID, LogEventSevereLevelType.Info);
 				}
 				catch (Exception)
@@ -1013,7 +1020,7 @@ namespace DHCP
 				if (dHCPRawServer == null)
 					return false;
 
-				if (dHCPRawServer.Send(sendData, sendData.Length, new IPEndPoint(IPAddress.Broadcast, 68)) != sendData.Length)
+				if (dHCPRawServer.Send(sendData, sendData.Length, new IPEndPoint(IPAddress.Parse(dhcpSettings.ReplyIP), 68)) != sendData.Length)
 					logger.AddEvent(string.Format(EventLogMessage.DHCPEncodeLengthIssue.Message, logger.MachineIP), EventLogMessage.DHCPEncodeLengthIssue.EventID, LogEventSevereLevelType.Warning);
 
 				return true;
@@ -1040,6 +1047,7 @@ namespace DHCP
 		string primaryDNS;
 		string secondaryDNS;
 		string domain;
+		string replyIP = IPAddress.Broadcast.ToString();
 		List<string> recentIPs;
 
 		[System.Xml.Serialization.XmlIgnore]
@@ -1055,6 +1063,8 @@ namespace DHCP
 		public string SecondaryDNS { get { return secondaryDNS; } set { secondaryDNS = value; } }
 		[System.Xml.Serialization.XmlAttribute("Domain")]
 		public string Domain { get { return domain; } set { domain = value; } }
+		[System.Xml.Serialization.XmlAttribute("ReplyIP")]
+		public string ReplyIP { get { return replyIP; } set { replyIP = value; } }
 		public List<string> RecentIPs { get { return recentIPs; } set { recentIPs = value; } }
 
 		public void AddToRecentIPList(string ip)
