@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Xml.Serialization;
 
 namespace GSD
 {
@@ -17,9 +16,6 @@ namespace GSD
 	/// </summary>
 	public class GSDCatalog
 	{
-		[XmlAttribute("Directory")]
-		public string Directory { get; set; }
-
 		public List<GSDItemHeader> Headers { get; set; }
 	}
 }

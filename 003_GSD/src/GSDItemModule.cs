@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using Utilities;
@@ -19,12 +21,15 @@ namespace GSD
 		[XmlIgnore]
 		public byte[] Data { get; set; }
 
+		/// <summary>
+		/// The name the GSD file gives the module, without the blanks that pad it.
+		/// </summary>
 		[XmlIgnore]
 		public string ModuleName
 		{
 			get
 			{
-				return null;
+				return Description == null ? null : Description.Trim();
 			}
 		}
 
@@ -49,10 +54,26 @@ namespace GSD
 		}
 
 		/// <summary>
-		/// Currently always reports success without changing any field.
+		/// Fills DataPoints from the module's bytes (from DataString when the bytes were not kept, as
+		/// after reading the module back from XML). False when any identifier fails to decode; that
+		/// data point keeps its DecodeError.
 		/// </summary>
 		public bool Decode(bool useManufacturerFormatting)
 		{
+			if (Data == null && DataString != null)
+				Data = Convert.FromBase64String(DataString);
+
+			DataPoints = new List<GSDItemModuleDataPoint>();
+			for (int index = 0; Data != null && index < Data.Length; )
+			{
+				GSDItemModuleDataPoint dataPoint = new GSDItemModuleDataPoint { RawData = Data.Skip(index).ToArray() };
+				int size;
+				bool decoded = dataPoint.Decode(out size, useManufacturerFormatting);
+				DataPoints.Add(dataPoint);
+				if (!decoded)
+					return false;
+				index += size;
+			}
 			return true;
 		}
 	}

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Serialization;
 using Utilities;
 
@@ -26,8 +27,8 @@ namespace GSD
 		[XmlAttribute("InputByteLength")]
 		public byte InputByteLength { get; set; }
 		/// <summary>
-		/// The private setter means XmlSerializer cannot assign this list, and nothing shown
-		/// creates it, so it stays null after construction and loading.
+		/// The private setter means XmlSerializer cannot assign this list; only Decode with
+		/// manufacturer formatting fills it, so it is null after construction and loading.
 		/// </summary>
 		public List<GSDModuleDataTypeFormat> InputDataFormat { get; private set; }
 
@@ -38,7 +39,7 @@ namespace GSD
 		[XmlAttribute("OutputByteLength")]
 		public byte OutputByteLength { get; set; }
 		/// <summary>
-		/// Same as InputDataFormat: not assigned by the serializer and left null.
+		/// Same as InputDataFormat: not assigned by the serializer, filled only by Decode.
 		/// </summary>
 		public List<GSDModuleDataTypeFormat> OutputDataFormat { get; private set; }
 
@@ -53,7 +54,7 @@ namespace GSD
 		{
 			get
 			{
-				return null;
+				return InputDataLength + " " + GetLengthFormatText(InputDataLengthFormat) + " (" + InputByteLength + " bytes)";
 			}
 		}
 		[XmlIgnore]
@@ -61,7 +62,7 @@ namespace GSD
 		{
 			get
 			{
-				return null;
+				return OutputDataLength + " " + GetLengthFormatText(OutputDataLengthFormat) + " (" + OutputByteLength + " bytes)";
 			}
 		}
 
@@ -70,21 +71,104 @@ namespace GSD
 		}
 
 		/// <summary>
-		/// Always sets size to zero and returns true; callers summing sizes get no contribution.
+		/// Decodes the identifier that starts RawData; size gives the bytes it takes, and RawData is
+		/// cut to them. Simple format: bits 5-4 direction, bit 6 words, bits 3-0 length - 1. Special
+		/// format (bits 5-4 = 00): bits 7-6 say which length bytes follow (output first), bits 3-0
+		/// how many manufacturer-specific bytes; with useManufacturerFormatting those are read as
+		/// data type codes.
 		/// </summary>
 		public bool Decode(out int size, bool useManufacturerFormatting)
 		{
-			size = 0;
+			byte identifier = RawData[0];
+			size = 1;
+			DecodeError = null;
+
+			if ((identifier & 0x30) != 0)
+			{
+				FormatType = GSDModuleDataPointFormatType.Simple;
+				TransferType = (GSDModuleDataPointTransferType)((identifier >> 4) & 3);
+				SetLength(identifier, 0x0F, (identifier & 0x10) != 0, (identifier & 0x20) != 0);
+			}
+			else
+			{
+				FormatType = GSDModuleDataPointFormatType.Special;
+				TransferType = (GSDModuleDataPointTransferType)(identifier >> 6);
+				int manufacturerBytes = identifier & 0x0F;
+				int lengthBytes = (TransferType == GSDModuleDataPointTransferType.InputOutput) ? 2 : (TransferType == GSDModuleDataPointTransferType.Empty ? 0 : 1);
+				size = 1 + lengthBytes + manufacturerBytes;
+				if (RawData.Length < size)
+				{
+					DecodeError = string.Format("Identifier 0x{0:X2} needs {1} bytes, {2} are left", identifier, size, RawData.Length);
+					size = RawData.Length;
+					return false;
+				}
+
+				if ((identifier & 0x80) != 0)
+					SetLength(RawData[1], 0x3F, false, true);
+				if ((identifier & 0x40) != 0)
+					SetLength(RawData[lengthBytes], 0x3F, true, false);
+
+				if (useManufacturerFormatting && manufacturerBytes > 0)
+				{
+					FormatType = GSDModuleDataPointFormatType.ExtendedSpecial;
+					List<GSDModuleDataTypeFormat> formats = RawData.Skip(1 + lengthBytes).Take(manufacturerBytes).Select(b => (GSDModuleDataTypeFormat)b).ToList();
+					if ((identifier & 0x80) != 0)
+						OutputDataFormat = formats;
+					if ((identifier & 0x40) != 0)
+						InputDataFormat = formats;
+				}
+			}
+
+			RawData = RawData.Take(size).ToArray();
 			return true;
+		}
+
+		/// <summary>
+		/// Sets the input and/or output length from a byte whose bit 6 means words and whose bits
+		/// under lengthMask hold the length - 1.
+		/// </summary>
+		void SetLength(byte lengthByte, int lengthMask, bool input, bool output)
+		{
+			GSDModuleDataLengthFormat format = (lengthByte & 0x40) != 0 ? GSDModuleDataLengthFormat.Word16 : GSDModuleDataLengthFormat.Byte8;
+			byte length = (byte)((lengthByte & lengthMask) + 1);
+			byte byteLength = (byte)(length * (format == GSDModuleDataLengthFormat.Word16 ? 2 : 1));
+
+			if (input)
+			{
+				InputDataLengthFormat = format;
+				InputDataLength = length;
+				InputByteLength = byteLength;
+			}
+			if (output)
+			{
+				OutputDataLengthFormat = format;
+				OutputDataLength = length;
+				OutputByteLength = byteLength;
+			}
 		}
 
 		private string GetLengthFormatText(GSDModuleDataLengthFormat lengthFormat)
 		{
-			return null;
+			return (lengthFormat == GSDModuleDataLengthFormat.Word16) ? "word(s)" : "byte(s)";
 		}
+
+		/// <summary>
+		/// For example "Simple, input 8 byte(s) (8 bytes)" or, with data type codes,
+		/// "ExtendedSpecial, output 2 word(s) (4 bytes) [UInt16 Int16]".
+		/// </summary>
 		public override string ToString()
 		{
-			return null;
+			if (DecodeError != null)
+				return DecodeError;
+
+			string text = FormatType.ToString();
+			if (TransferType == GSDModuleDataPointTransferType.Empty)
+				text += ", empty";
+			if (TransferType == GSDModuleDataPointTransferType.Output || TransferType == GSDModuleDataPointTransferType.InputOutput)
+				text += ", output " + OutputDataLengthFormatString + (OutputDataFormat == null ? "" : " [" + string.Join(" ", OutputDataFormat) + "]");
+			if (TransferType == GSDModuleDataPointTransferType.Input || TransferType == GSDModuleDataPointTransferType.InputOutput)
+				text += ", input " + InputDataLengthFormatString + (InputDataFormat == null ? "" : " [" + string.Join(" ", InputDataFormat) + "]");
+			return text;
 		}
 	}
 }

@@ -3,7 +3,8 @@ using System.Xml.Serialization;
 namespace GSD
 {
 	/// <summary>
-	/// Description is persisted; DescriptionValid is computed, not stored.
+	/// Description is persisted; DescriptionValid is computed, not stored. Bit counts from the first
+	/// bit of the unit diagnosis: byte Bit / 8, bit Bit % 8.
 	/// </summary>
 	public class GSDItemUnitDiagBit
 	{
@@ -18,8 +19,7 @@ namespace GSD
 		{
 			get
 			{
-				// Always true for now, whatever Description holds.
-				return true;
+				return !string.IsNullOrWhiteSpace(Description);
 			}
 		}
 

@@ -29,18 +29,20 @@ namespace GSD
 		}
 
 		/// <summary>
-		/// Always returns null, even for values present in TextList.
+		/// The text of a value; null for a value that TextList does not hold.
 		/// </summary>
 		public string GetTextFromValue(int enumValue)
 		{
-			return null;
+			GSDEnumPair pair = TextList == null ? null : TextList.Find(p => p.Value == enumValue);
+			return pair == null ? null : pair.Text;
 		}
 		/// <summary>
-		/// Always returns 0, so an unknown text cannot be told from a real 0.
+		/// The value of a text; -1 for a text that TextList does not hold.
 		/// </summary>
 		public int GetValueFromText(string enumText)
 		{
-			return 0;
+			GSDEnumPair pair = TextList == null ? null : TextList.Find(p => p.Text == enumText);
+			return pair == null ? -1 : pair.Value;
 		}
 	}
 }
