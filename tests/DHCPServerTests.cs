@@ -25,7 +25,7 @@ namespace Tests
 		{
 			client.Client.ReceiveTimeout = 3000;
 			server.StartServer();
-			Thread.Sleep(300);
+			Thread.Sleep(1000);
 		}
 
 		public void Dispose()
