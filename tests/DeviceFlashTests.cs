@@ -31,7 +31,7 @@ namespace Tests
         [Fact]
         public void DataWithoutWholeMarkerIsNotValid()
         {
-            FlashFileFormat file = File(20, "FsFla_Png.bm_1_2_031205_FsFla_Png.bmX");
+            FlashFileFormat file = File(20, "FsFla_Png.bm 1_2_031205_Widget.bmp");
             Assert.False(file.Decode());
             Assert.False(file.FileValid);
         }

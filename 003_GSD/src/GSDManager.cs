@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Serialization;
 using Utilities;
 
 namespace GSD
@@ -22,7 +23,7 @@ namespace GSD
 		/// <summary>
 		/// The GSD keywords that set a header or config property, with the property's name.
 		/// </summary>
-		static readonly Dictionary<string, string> keywordProperties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+		static readonly Dictionary<string, string> _keywordProperties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
 		{
 			{ "GSD_Revision", "GSDRevision" }, { "Vendor_Name", "VendorName" }, { "Model_Name", "ModelName" },
 			{ "Revision", "Revision" }, { "Ident_Number", "IdentNumber" }, { "Protocol_Ident", "ProtocolIdent" },
@@ -223,8 +224,8 @@ namespace GSD
 					config.Slots.Add(ParseSlot(Number(index), value));
 				else if (key == "unit_diag_bit")
 					(config.DiagBits = config.DiagBits ?? new List<GSDItemUnitDiagBit>()).Add(new GSDItemUnitDiagBit { Bit = (ushort)Number(index), Description = Unquote(value) });
-				else if (block == null && keywordProperties.ContainsKey(key))
-					SetProperty(item, keywordProperties[key], value);
+				else if (block == null && _keywordProperties.ContainsKey(key))
+					SetProperty(item, _keywordProperties[key], value);
 			}
 			return item;
 		}
