@@ -195,6 +195,11 @@ EndSlotDefinition
 			Assert.True(special.Decode(true));
 			point = special.DataPoints.Single();
 			Assert.Equal("ExtendedSpecial, output 2 word(s) (4 bytes) [UInt16 Int16], input 4 byte(s) (4 bytes) [UInt16 Int16]", point.ToString());
+			Assert.True(XMLParser<GSDItemModule>.SerializeFromClass(special, path));
+			GSDItemModule readBack = XMLParser<GSDItemModule>.DeserializeToClass(path);
+			Assert.NotNull(readBack);
+			GSDItemModuleDataPoint read = readBack.DataPoints.Single();
+			Assert.Equal(new object[] { GSDModuleDataPointFormatType.ExtendedSpecial, (byte)4, (byte)4, null }, new object[] { read.FormatType, read.OutputByteLength, read.InputDataLength, read.InputDataFormat });
 			Assert.True(manager.TestDecode("station.gsd"));
 		}
 

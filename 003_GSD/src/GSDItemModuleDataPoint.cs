@@ -27,9 +27,10 @@ namespace GSD
 		[XmlAttribute("InputByteLength")]
 		public byte InputByteLength { get; set; }
 		/// <summary>
-		/// The private setter means XmlSerializer cannot assign this list; only Decode with
-		/// manufacturer formatting fills it, so it is null after construction and loading.
+		/// XmlIgnore keeps this list out of the stored XML, so it stays null after construction and
+		/// loading; only Decode with manufacturer formatting fills it.
 		/// </summary>
+		[XmlIgnore]
 		public List<GSDModuleDataTypeFormat> InputDataFormat { get; private set; }
 
 		[XmlAttribute("OutputDataLengthFormat")]
@@ -39,8 +40,9 @@ namespace GSD
 		[XmlAttribute("OutputByteLength")]
 		public byte OutputByteLength { get; set; }
 		/// <summary>
-		/// Same as InputDataFormat: not assigned by the serializer, filled only by Decode.
+		/// Same as InputDataFormat: kept out of the XML, filled only by Decode.
 		/// </summary>
+		[XmlIgnore]
 		public List<GSDModuleDataTypeFormat> OutputDataFormat { get; private set; }
 
 		/// <summary>
