@@ -26,6 +26,12 @@ namespace Tests
             Assert.Equal(3, file.MajorRev);
             Assert.Equal(12, file.MinorRev);
             Assert.Equal(5, file.ProductCode);
+
+            file = File(0, "FsFla_Png.bmp1_2_0312A4_Widget");
+            Assert.True(file.Decode());
+            Assert.Equal(3, file.MajorRev);
+            Assert.Equal(12, file.MinorRev);
+            Assert.Equal(0xA4, file.ProductCode);
         }
 
         [Fact]

@@ -176,15 +176,14 @@ namespace DeviceFlash
                 using (MemoryStream fs = new MemoryStream(dataToFlash))
                 {
                     // Size comes from StartXfer. For example, 1000 bytes with size 256 gives 3
-                    // full chunks plus 1 for the 232-byte remainder, so 4 in all. An empty image
-                    // still gets one zero-length chunk.
+                    // full chunks plus 1 for the 232-byte remainder, so 4 in all. An image shorter
+                    // than size is one chunk, and an empty image still gets one zero-length chunk.
                     totalChunks = (int)(fs.Length / size);
                     if (totalChunks < 1)
                     {
                         totalChunks = 1; // need at least one chunk
                     }
-
-                    if (fs.Length % size > 0)
+                    else if (fs.Length % size > 0)
                         totalChunks++;
 
                     currentChunk = 0;

@@ -153,13 +153,16 @@ namespace DeviceFlash
                 if (strChars.Length > 1)
                 {
                     bool valid = true;
-                    // The first three fields must parse as Int32. Only the first field gets a
+                    // The first three fields must parse as Int32, the third one without its last two
+                    // characters, which must be a hex product code. Only the first field gets a
                     // second try, with one leading character removed.
                     for (i = 0; i < 3; i++)  // make sure the first three fields are numbers
                     {
                         try
                         {
-                            Convert.ToInt32(strChars[i]);
+                            Convert.ToInt32(i == 2 ? strChars[i].Substring(0, 4) : strChars[i]);
+                            if (i == 2)
+                                Convert.ToUInt16(strChars[i].Substring(4, 2), 16);
                         }
                         catch
                         {
@@ -193,8 +196,7 @@ namespace DeviceFlash
                         ProductName = strChars[2];
                         // The third field is read as two decimal digits for major, two for minor
                         // and two hex digits for product code. For example, "0312A4" gives 3, 12
-                        // and 0xA4 (164). A field shorter than six characters makes Substring
-                        // throw.
+                        // and 0xA4 (164). A field shorter than six characters fails the check above.
                         MajorRev=(byte)Convert.ToInt16(strChars[2].Substring(0,2));
                         MinorRev=(byte)Convert.ToInt16(strChars[2].Substring(2,2));
                         ProductCode = Convert.ToUInt16(strChars[2].Substring(4,2),16);
