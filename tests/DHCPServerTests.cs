@@ -116,11 +116,13 @@ namespace Tests
 			Assert.Equal("Assigned", server.GetRecordFromMACString(MAC).Status);
 
 			Assert.Equal(DHCPMsgType.DHCPAck, Exchange(DHCPMsgType.DHCPInform, MAC).GetMsgType());
+			Assert.Equal(DHCPMsgType.DHCPAck, Exchange(DHCPMsgType.DHCPInform, "00:1A:2B:3C:4D:60").GetMsgType());
 		}
 
 		[Fact]
 		public void RequestWithoutOfferIsRefusedAndReleaseAndDeclineClear()
 		{
+			Assert.Equal(DHCPMsgType.DHCPNak, Exchange(DHCPMsgType.DHCPRequest, "00:1A:2B:3C:4D:60", new byte[] { 50, 127, 0, 0, 9 }).GetMsgType());
 			Discover(MAC);
 			Assert.Equal(DHCPMsgType.DHCPNak, Exchange(DHCPMsgType.DHCPRequest, MAC, new byte[] { 50, 127, 0, 0, 9 }).GetMsgType());
 

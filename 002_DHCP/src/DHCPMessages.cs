@@ -46,6 +46,7 @@ namespace DHCP
     /// </summary>
     public enum OptionType : byte
     {
+        Pad = 0,
         SubnetMask = 1,
         Router = 3,
         DomainNameServer = 6,

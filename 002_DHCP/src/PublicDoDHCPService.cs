@@ -203,6 +203,12 @@ namespace DHCP
 				if(o.OptionType == OptionType.EndOfOptions)
 					break;
 
+				if (o.OptionType == OptionType.Pad)  // a single byte with no length
+				{
+					index++;
+					continue;
+				}
+
 				if (index + 1 >= rawData.Length || index + 2 + rawData[index + 1] > rawData.Length)
 					return false;
 
@@ -501,8 +507,9 @@ namespace DHCP
 			cleanUpTimer.Enabled = false;
 			dHCPRawServer.Close();
 				
-			if (XMLParser<DHCPSettings>.SerializeFromClass(dhcpSettings, "DHCPSettings.xml") != true)
-				logger.AddEvent(string.Format(EventLogMessage.FailedToSaveSettings.Message, logger.MachineIP), EventLogMessage.FailedToSaveSettings.EventID, LogEventSevereLevelType.Warning);
+			lock (syncLock)
+				if (XMLParser<DHCPSettings>.SerializeFromClass(dhcpSettings, "DHCPSettings.xml") != true)
+					logger.AddEvent(string.Format(EventLogMessage.FailedToSaveSettings.Message, logger.MachineIP), EventLogMessage.FailedToSaveSettings.EventID, LogEventSevereLevelType.Warning);
 		}
 
 		private void ProcessPacket(DHCPPacket packet, IPAddress sourceIP)
@@ -518,9 +525,10 @@ namespace DHCP
 						duplicateDHCPServerIP = (new IPAddress(id)).ToString();
 						duplicateDHCPServerMac = MACAddress.Decode(packet.CHAddr.RawData);
 
-						MessageBox.Show("A Different DHCP Server has been detected on the network. " + Environment.NewLine +
+						string message = "A Different DHCP Server has been detected on the network. " + Environment.NewLine +
 							"If multiple DHCP Servers are running on the same network, IP Conflicts will occur. " + Environment.NewLine +
-							"The IP of the alternate DHCP Server is: " + duplicateDHCPServerIP);
+							"The IP of the alternate DHCP Server is: " + duplicateDHCPServerIP;
+						ThreadPool.QueueUserWorkItem(o => MessageBox.Show(message));
 					}
 				}
 			}
@@ -599,7 +607,9 @@ namespace DHCP
 
 					if (record.OfferSent != true)
 					{
+						record.LastRequest = packet;
 						SendDHCPReply(DHCPMsgType.DHCPNak, record);
+						record.LastRequest = null;
 						break;
 					}
 
@@ -613,8 +623,8 @@ namespace DHCP
 					{
 						IPAddress ip = new IPAddress(data);
 
-						if (dhcpSettings.RecentIPs != null && dhcpSettings.RecentIPs.Contains(ip.ToString()))
-							dhcpSettings.RecentIPs.Remove(ip.ToString());
+						if (dhcpSettings.RecentIPs != null && dhcpSettings.CheckIPExistsInRecentList(ip.ToString()))
+							dhcpSettings.RecentIPs.RemoveAll(o => o.Split(' ')[0] == ip.ToString());
 
 						EIPAddress ipAddress = new EIPAddress(ip.GetAddressBytes());
 
@@ -663,6 +673,9 @@ namespace DHCP
 
 				case DHCPMsgType.DHCPInform:
 
+					if (record.LastDiscover == null && record.LastRequest == null)
+						record.LastRequest = packet;
+
 					SendDHCPReply(DHCPMsgType.DHCPAck, record);
 
 					break;
@@ -678,8 +691,8 @@ namespace DHCP
 
 					if (dhcpSettings.RecentIPs != null)
 					{
-						if (dhcpSettings.RecentIPs.Contains(new IPAddress(packet.CIAddr.ToByteArray()).ToString()))
-							dhcpSettings.RecentIPs.Remove(new IPAddress(packet.CIAddr.ToByteArray()).ToString());
+						if (dhcpSettings.CheckIPExistsInRecentList(new IPAddress(packet.CIAddr.ToByteArray()).ToString()))
+							dhcpSettings.RecentIPs.RemoveAll(o => o.Split(' ')[0] == new IPAddress(packet.CIAddr.ToByteArray()).ToString());
 					}
 
 					if (record.Status == "Reserved")
@@ -716,8 +729,8 @@ namespace DHCP
 
 					if (dhcpSettings.RecentIPs != null)
 					{
-						if (dhcpSettings.RecentIPs.Contains(new IPAddress(packet.CIAddr.ToByteArray()).ToString()))
-							dhcpSettings.RecentIPs.Remove(new IPAddress(packet.CIAddr.ToByteArray()).ToString());
+						if (dhcpSettings.CheckIPExistsInRecentList(new IPAddress(packet.CIAddr.ToByteArray()).ToString()))
+							dhcpSettings.RecentIPs.RemoveAll(o => o.Split(' ')[0] == new IPAddress(packet.CIAddr.ToByteArray()).ToString());
 					}
 
 					record.Complete = false;
@@ -746,6 +759,9 @@ namespace DHCP
 
 				default:
 
+					if (packet.GetMsgType() != DHCPMsgType.Unknown)  // another server's offer, ack or nak is no BootP request
+						break;
+
 					record.Status = "BootP";
 
 					if (ignoreRequestMACList.Contains(MACAddress.Decode(packet.CHAddr.RawData)) || ignoreRequestIPList.Contains(record.LocalIP.ToString()))
@@ -767,7 +783,8 @@ namespace DHCP
 		{
 			MACAddress macAddress = new MACAddress(mac);
 
-			return FindRecordFromMAC(macAddress);
+			lock (syncLock)
+				return FindRecordFromMAC(macAddress);
 		}
 		
 		private DHCPRecord FindRecordFromMAC(MACAddress mac)
@@ -1005,7 +1022,8 @@ namespace DHCP
 				packet.RawData = receivedData;
 
 				if (packet.Decode())
-					ProcessPacket(packet, remoteIpEndPoint.Address);
+					lock (syncLock)
+						ProcessPacket(packet, remoteIpEndPoint.Address);
 
 				return true;
 			}
@@ -1034,7 +1052,8 @@ namespace DHCP
 
 		private void CleanUpTimer_Elapsed(object sender, ElapsedEventArgs e)
 		{
-			CleanUp();
+			lock (syncLock)
+				CleanUp();
 		}
 	}
 
@@ -1070,8 +1089,8 @@ namespace DHCP
 		public void AddToRecentIPList(string ip)
 		{
 			if(recentIPs != null)
-				if(CheckIPExistsInRecentList(ip) != false)
-					recentIPs.Remove(ip);
+				if(CheckIPExistsInRecentList(ip.Split(' ')[0]) != false)
+					recentIPs.RemoveAll(o => o.Split(' ')[0] == ip.Split(' ')[0]);
 
 			if(recentIPs == null)
 				recentIPs = new List<string>();
