@@ -188,7 +188,7 @@ namespace DeviceFlash
 
                     currentChunk = 0;
 
-                    for (int to = 0; to < totalChunks; to++)
+                    for (int chunkIndex = 0; chunkIndex < totalChunks; chunkIndex++)
                     {
                         // Cleared for every chunk so that an abort or failure mid-transfer never
                         // leaves success set from an earlier pass.
@@ -209,13 +209,13 @@ namespace DeviceFlash
 
                         // Percent of chunks already sent before this one. With 4 chunks the values
                         // are 0, 25, 50 and 75, so it never reaches 100 here.
-                        lastReflashPercent = (int)((double)((double)to / (double)totalChunks) * 100.0);
+                        lastReflashPercent = (int)((double)chunkIndex / totalChunks * 100.0);
 
-                        eventLogger.ThresholdInformation("FW Update - Start Bootloader XFER id: " + xferid.ToString() + ", Chunk#: " + to + ", Total Chunks: " + totalChunks.ToString() + ", Size of Chunk: " + bDataChunk.Length.ToString() + " target: " + iTarget.GetTargetAddress(), LogEventThreshold.HighThresholdValue);
+                        eventLogger.ThresholdInformation("FW Update - Start Bootloader XFER id: " + xferid.ToString() + ", Chunk#: " + chunkIndex + ", Total Chunks: " + totalChunks.ToString() + ", Size of Chunk: " + bDataChunk.Length.ToString() + " target: " + iTarget.GetTargetAddress(), LogEventThreshold.HighThresholdValue);
 
                         // Passes the negotiated size, not the length of this chunk, together with
                         // the chunk index.
-                        if (!ECIP.Incendia.FlashXfer(devid, ref xferid, size, to, ref bDataChunk, chuncks, iTarget.GetTargetAddress()))
+                        if (!ECIP.Incendia.FlashXfer(devid, ref xferid, size, chunkIndex, ref bDataChunk, chuncks, iTarget.GetTargetAddress()))
                         {
                             status = "Failed";
                             eventLogger.ThresholdNotice("FW Update - FlashXfer failed, target: " + iTarget.GetTargetAddress(), LogEventThreshold.LowThresholdValue);
@@ -281,8 +281,7 @@ namespace DeviceFlash
 
 
             durationtime.Stop();
-            TimeSpan ts2 = durationtime.Elapsed;
-            eventLogger.ThresholdNotice("Duration: " + ts2.ToString(), LogEventThreshold.LowThresholdValue);
+            eventLogger.ThresholdNotice("Duration: " + durationtime.Elapsed, LogEventThreshold.LowThresholdValue);
             return success;
         }
 
@@ -352,7 +351,7 @@ namespace DeviceFlash
         /// </summary>
         private void CalculatePercentComplete(int percent)
         {
-            double data = (100.0 / ((double)totalChunks / 2.0)) + (double)percent;
+            double data = 100.0 / (totalChunks / 2.0) + percent;
 
             if (data > 100.0)
             {
