@@ -137,7 +137,7 @@ namespace DHCP
 				}
 			}
 			
-			data.Add(0xff);
+			data.Add((byte)OptionType.EndOfOptions);
 
 			rawData = data.ToArray();
 		}
@@ -315,7 +315,7 @@ namespace DHCP
 	{
 		List<DHCPRecord> records;
 		DHCPSettings dhcpSettings;
-		UdpClient dHCPRawServer;
+		UdpClient dhcpRawServer;
 		List<DHCPUDPServices> udpServices;
 		readonly object syncLock = new object();
 		bool abort;
@@ -345,9 +345,9 @@ namespace DHCP
 		public bool DuplicateDHCPServerDetected { get { return !string.IsNullOrEmpty(duplicateDHCPServerIP); } }
 		public string DuplicateDHCPServer { get { return duplicateDHCPServerIP; } }
 
-		public DHCPServer(DHCPSettings mapdHCPSettings)
+		public DHCPServer(DHCPSettings mapDHCPSettings)
 		{
-			dhcpSettings = mapdHCPSettings;
+			dhcpSettings = mapDHCPSettings;
 
 			TryReadDefaultLogLevel();
 			logger = new EventLogger("DHCP", "Deep Thought", NotificationReceiverIP.NotificationReceiverInstance.Notification, logThreshold);
@@ -375,7 +375,7 @@ namespace DHCP
 			ThreadPool.SetMinThreads(0, 0);
 			ThreadPool.SetMaxThreads(100, 0);
 
-			dHCPRawServer = null;
+			dhcpRawServer = null;
 			abort = false;
 			inCleanup = false;
 			
@@ -458,7 +458,7 @@ namespace DHCP
 							}
 							else
 							{
-								record.SinceLast += (float)((float)DHCPConstants.MillisecondsBetweenRecordTimerExecution / 1000.0f);
+								record.SinceLast += DHCPConstants.MillisecondsBetweenRecordTimerExecution / 1000.0f;
 								stealer = record;
 							}
 						}
@@ -486,10 +486,10 @@ namespace DHCP
 		{
 			leaseRunning = false;
 
-			dHCPRawServer = new UdpClient(new IPEndPoint(IPAddress.Any, 67));
+			dhcpRawServer = new UdpClient(new IPEndPoint(IPAddress.Any, 67));
 
-			dHCPRawServer.DontFragment = true;
-			dHCPRawServer.EnableBroadcast = true;
+			dhcpRawServer.DontFragment = true;
+			dhcpRawServer.EnableBroadcast = true;
 
 			duplicateDHCPServerIP = null;
 			duplicateDHCPServerMac = null;
@@ -505,7 +505,7 @@ namespace DHCP
 			}
 
 			cleanUpTimer.Enabled = false;
-			dHCPRawServer.Close();
+			dhcpRawServer.Close();
 				
 			lock (syncLock)
 				if (XMLParser<DHCPSettings>.SerializeFromClass(dhcpSettings, "DHCPSettings.xml") != true)
@@ -838,7 +838,7 @@ namespace DHCP
 					msgType = (byte)DHCPMsgType.DHCPNak;
 					break;
 				case DHCPMsgType.BOOTPReply:
-					msgType = ((byte)DHCPMsgType.BOOTPReply);
+					msgType = (byte)DHCPMsgType.BOOTPReply;
 					break;
 			}
 		
@@ -846,16 +846,16 @@ namespace DHCP
 			sendPacket.HType = 1; // Hardware Address Type
 
 			if (discoverPacket == null)
-				sendPacket.HLen = (byte)requestPacket.HLen; // Hardware Address Length
+				sendPacket.HLen = requestPacket.HLen; // Hardware Address Length
 			else
-				sendPacket.HLen = (byte)discoverPacket.HLen; // Hardware Address Length
+				sendPacket.HLen = discoverPacket.HLen; // Hardware Address Length
 
-			sendPacket.Hops = (byte)0;			
+			sendPacket.Hops = 0;			
 	
 			if (discoverPacket == null)
-				sendPacket.XId = (uint)requestPacket.XId;
+				sendPacket.XId = requestPacket.XId;
 			else
-			    sendPacket.XId = (uint)discoverPacket.XId;
+			    sendPacket.XId = discoverPacket.XId;
 						 
 			sendPacket.Secs = 0;
 			sendPacket.Flags = 0;
@@ -904,20 +904,20 @@ namespace DHCP
 
 			try
 			{
-				if (dHCPRawServer == null)
+				if (dhcpRawServer == null)
 					return;
 
-				if (dHCPRawServer.Send(sendPacket.RawData, sendPacket.RawData.Length, new IPEndPoint(IPAddress.Parse(dhcpSettings.ReplyIP), 68)) != sendPacket.RawData.Length)
+				if (dhcpRawServer.Send(sendPacket.RawData, sendPacket.RawData.Length, new IPEndPoint(IPAddress.Parse(dhcpSettings.ReplyIP), 68)) != sendPacket.RawData.Length)
 					logger.AddEvent(string.Format(EventLogMessage.DHCPEncodeLengthIssue.Message, logger.MachineIP), EventLogMessage.DHCPEncodeLengthIssue.EventID, LogEventSevereLevelType.Info);
 			}
 			catch (Exception)
 			{
 				try
 				{
-					if (dHCPRawServer == null)
+					if (dhcpRawServer == null)
 						return;
 
-					if(dHCPRawServer.Send(sendPacket.RawData, sendPacket.RawData.Length, new IPEndPoint(IPAddress.Parse(dhcpSettings.ReplyIP), 68)) != sendPacket.RawData.Length)
+					if(dhcpRawServer.Send(sendPacket.RawData, sendPacket.RawData.Length, new IPEndPoint(IPAddress.Parse(dhcpSettings.ReplyIP), 68)) != sendPacket.RawData.Length)
 						logger.AddEvent(string.Format(EventLogMessage.DHCPEncodeLengthIssue.Message, logger.MachineIP), EventLogMessage.DHCPEncodeLengthIssue.EventID, LogEventSevereLevelType.Info);
 				}
 				catch (Exception)
@@ -983,7 +983,7 @@ namespace DHCP
 
 			IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
 
-			var data = dHCPRawServer.BeginReceive(null, null);
+			var data = dhcpRawServer.BeginReceive(null, null);
 
 			var waitHandle = data.AsyncWaitHandle;
 
@@ -998,7 +998,7 @@ namespace DHCP
 						return false;
 					}
 				}
-				receivedData = dHCPRawServer.EndReceive(data, ref remoteIpEndPoint);
+				receivedData = dhcpRawServer.EndReceive(data, ref remoteIpEndPoint);
 				return true;
 			}
 			catch (Exception)
@@ -1012,11 +1012,11 @@ namespace DHCP
 			if (abort == true)
 				return false;
 
-			if (dHCPRawServer.Available > 0)
+			if (dhcpRawServer.Available > 0)
 			{
 				IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
 
-				receivedData = dHCPRawServer.Receive(ref remoteIpEndPoint);
+				receivedData = dhcpRawServer.Receive(ref remoteIpEndPoint);
 
 				DHCPPacket packet = new DHCPPacket();
 				packet.RawData = receivedData;
@@ -1035,10 +1035,10 @@ namespace DHCP
 		{
 			try
 			{
-				if (dHCPRawServer == null)
+				if (dhcpRawServer == null)
 					return false;
 
-				if (dHCPRawServer.Send(sendData, sendData.Length, new IPEndPoint(IPAddress.Parse(dhcpSettings.ReplyIP), 68)) != sendData.Length)
+				if (dhcpRawServer.Send(sendData, sendData.Length, new IPEndPoint(IPAddress.Parse(dhcpSettings.ReplyIP), 68)) != sendData.Length)
 					logger.AddEvent(string.Format(EventLogMessage.DHCPEncodeLengthIssue.Message, logger.MachineIP), EventLogMessage.DHCPEncodeLengthIssue.EventID, LogEventSevereLevelType.Warning);
 
 				return true;
