@@ -21,7 +21,7 @@ namespace GSD
 		/// _fileName is null, or if fewer than two bytes remain.
 		/// </summary>
 		[XmlIgnore]
-		public UInt16 FilenameID { get { return (UInt16)(BitConverter.ToUInt16(((from c in _fileName where (Char.IsLetter(c) || Char.IsWhiteSpace(c) || Char.IsDigit(c) || Char.IsSeparator(c) || Char.IsPunctuation(c))select c).ToArray()).ToByteArray(), 0)); } }
+		public UInt16 FilenameID { get { return BitConverter.ToUInt16(((from c in _fileName where (Char.IsLetter(c) || Char.IsWhiteSpace(c) || Char.IsDigit(c) || Char.IsSeparator(c) || Char.IsPunctuation(c))select c).ToArray()).ToByteArray(), 0); } }
 
 		//revision
 		Byte _gsdRevision = 1;
